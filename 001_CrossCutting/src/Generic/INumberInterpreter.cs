@@ -1,0 +1,13 @@
+namespace CrossCutting.Generic
+{
+    /// <summary>
+    /// Each tuple pairs a recognised number with its confidence; the area overload may return
+    /// several.
+    /// </summary>
+    public interface INumberInterpreter<in TImage, in TRect>
+    {
+        (int, float) Interpret(TImage image);
+
+        (int, float)[] Interpret(TImage image, TRect area);
+    }
+}

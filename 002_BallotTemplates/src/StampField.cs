@@ -1,0 +1,6 @@
+namespace BallotTemplates
+{
+    public class StampField : BlankField
+    {
+    }
+}
