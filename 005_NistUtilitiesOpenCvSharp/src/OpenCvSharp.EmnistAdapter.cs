@@ -22,7 +22,7 @@ namespace NistUtilities.OpenCvSharp
             Mat gaussianBlurred = new Mat();
             // A sigma of 1 with an automatic kernel size softens the edges before downscaling, so
             // the thin strokes survive the reduction.
-            Cv2.GaussianBlur(boundingBox, gaussianBlurred, Size.Zero, 1, 0, BorderTypes.Reflect101);
+            Cv2.GaussianBlur(boundingBox, gaussianBlurred, default(Size), 1, 0, BorderTypes.Reflect101);
 
             Mat scaledGrayscale = new Mat();
             Cv2.Resize(gaussianBlurred, scaledGrayscale, new Size(28, 28), 0, 0, InterpolationFlags.Linear);

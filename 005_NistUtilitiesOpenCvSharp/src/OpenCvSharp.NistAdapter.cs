@@ -23,7 +23,7 @@ namespace NistUtilities.OpenCvSharp
             using (Mat scaledBitmap = To28X28())
             {
                 List<float> values = new List<float>();
-                using (MatOfByte pixelContainer = new MatOfByte(scaledBitmap))
+                using (Mat<byte> pixelContainer = new Mat<byte>(scaledBitmap))
                 {
                     MatIndexer<byte> indexer = pixelContainer.GetIndexer();
                     for (int x = 0; x < scaledBitmap.Width; x++)
@@ -55,7 +55,7 @@ namespace NistUtilities.OpenCvSharp
             int top = height - 1;
 
             // The pixels are read as bytes, so the bitmap is expected to be 8-bit single-channel.
-            using (MatOfByte pixelContainer = new MatOfByte(Bitmap))
+            using (Mat<byte> pixelContainer = new Mat<byte>(Bitmap))
             {
                 MatIndexer<byte> indexer = pixelContainer.GetIndexer();
                 for (int y = 0; y < height; y++)
