@@ -88,21 +88,21 @@ namespace CognitiveToolkit
         #endregion
 
         /// <summary>
-        /// Maps an output index to a state: 0 is Blank, 1 is Yes, and every other index, including
-        /// out-of-range ones, becomes No.
+        /// Maps an output index to a state: 0 is NotChecked, 1 is Checked, and every other index, including
+        /// out-of-range ones, becomes Filled.
         /// </summary>
         private static CheckboxState IntOutputToCheckboxState(int value)
         {
             switch (value)
             {
                 case 0:
-                    return CheckboxState.Blank;
+                    return CheckboxState.NotChecked;
 
                 case 1:
-                    return CheckboxState.Yes;
+                    return CheckboxState.Checked;
 
                 default:
-                    return CheckboxState.No;
+                    return CheckboxState.Filled;
             }
         }
 

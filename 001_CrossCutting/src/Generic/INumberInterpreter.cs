@@ -6,8 +6,8 @@ namespace CrossCutting.Generic
     /// </summary>
     public interface INumberInterpreter<in TImage, in TRect>
     {
-        (int, float) Interpret(TImage image);
+        (int Value, float Confidence) Interpret(TImage image);
 
-        (int, float)[] Interpret(TImage image, TRect area);
+        (int Value, float Confidence)[] Interpret(TImage image, TRect area);
     }
 }
