@@ -59,7 +59,7 @@ namespace InterpreterLibrary.Interpreters
             using (var ms = new MemoryStream())
             {
                 maskStream.CopyTo(ms);
-                _mask = Mat.FromImageData(ms.ToArray(), ImreadModes.GrayScale);
+                _mask = Mat.FromImageData(ms.ToArray(), ImreadModes.Grayscale);
             }
         }
 

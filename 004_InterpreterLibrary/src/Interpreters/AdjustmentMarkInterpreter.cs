@@ -252,7 +252,7 @@ namespace InterpreterLibrary.Interpreters
             CvBlobLib.Label(inverted, blobs);
             // Among matching blobs, the one whose diagonal is closest to the field's scaled
             // diagonal wins. Bounds are moved back to full-image coordinates, and Type stays
-            // Undefined.
+            // None.
             return blobs.Values.Where(blob => blob.Rect.Width >= minWidth && blob.Rect.Height > minHeight
                                                                           && checker.IsMatch(inverted.SubMat(blob.Rect))
                 )
@@ -262,7 +262,7 @@ namespace InterpreterLibrary.Interpreters
                         {
                             Mark = new AdjustmentMark
                             {
-                                Type = AdjustmentMarkType.Undefined,
+                                Type = AdjustmentMarkType.None,
                                 Bounds = (System.Drawing.Rectangle) new Rectangle
                                     (blob.Rect.X + searchAreaForAdjustmentMark.X,
                                         blob.Rect.Y + searchAreaForAdjustmentMark.Y,

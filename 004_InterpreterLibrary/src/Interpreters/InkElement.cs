@@ -33,7 +33,7 @@ namespace InterpreterLibrary.Interpreters
             get
             {
                 if (_blobs.Count == 0)
-                    return Rect.Empty;
+                    return default;
 
                 if (_blobs.Count == 1)
                     return _blobs.First().Rect;

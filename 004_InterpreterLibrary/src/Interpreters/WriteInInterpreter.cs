@@ -521,7 +521,7 @@ namespace InterpreterLibrary.Interpreters
 		private static Rectangle FindTallestLine(Mat image)
 		{
 			var lines = HandwritingSegregator.FindLines(image).ToArray();
-			if (!lines.Any()) return Rectangle.Empty;
+			if (!lines.Any()) return default;
 			return lines.MaxBy(line => line.Height).FirstOrDefault();
 		}
 

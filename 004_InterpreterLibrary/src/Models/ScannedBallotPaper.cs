@@ -10,6 +10,7 @@ using InterpreterLibrary.Processing;
 using OpenCvSharp;
 using OpenCvSharp.Blob;
 using Tesseract;
+using Rect = OpenCvSharp.Rect;
 using ICheckboxInterpreter = CrossCutting.Generic.ICheckboxInterpreter<OpenCvSharp.Mat>;
 using INumberInterpreter = CrossCutting.Generic.INumberInterpreter<OpenCvSharp.Mat, OpenCvSharp.Rect>;
 using IWriteInInterpreter = CrossCutting.Generic.IWriteInInterpreter<OpenCvSharp.Mat, OpenCvSharp.Rect, OpenCvSharp.Point>;
@@ -526,17 +527,17 @@ namespace InterpreterLibrary.Models
             var classification = _checkboxClassifier.Interpret(_preprocessorResult.FrontImage.SubMat(rect));
             switch (classification.Result)
             {
-                case CrossCutting.Generic.CheckboxState.Crossed:
-                    // A confident Crossed result reports a fixed 35 rather than the measured fill,
+                case CrossCutting.Generic.CheckboxState.Checked:
+                    // A confident Checked result reports a fixed 35 rather than the measured fill,
                     // so callers see one value for every sure cross; below 0.9 confidence the
                     // measured fill passes through.
                     return (classification.Confidence > 0.9 ? ("X", 35) : ("X", percentage));
-                case CrossCutting.Generic.CheckboxState.Empty:
-                    // A confident Empty result reports 0 fill, so DoRenumberings and
-                    // DoListSelections drop it even when ink covered the box; an unsure Empty
+                case CrossCutting.Generic.CheckboxState.NotChecked:
+                    // A confident NotChecked result reports 0 fill, so DoRenumberings and
+                    // DoListSelections drop it even when ink covered the box; an unsure NotChecked
                     // keeps its measured fill and can still pass those thresholds.
                     return (classification.Confidence > 0.9 ? ("", 0) : ("", percentage));
-                // Any state other than Crossed or Empty is reported as the 'þ' token with a fixed
+                // Any state other than Checked or NotChecked is reported as the 'þ' token with a fixed
                 // 95 fill, which clears every threshold in this class.
                 default:
                     // no classification => treat as token

@@ -4,7 +4,6 @@ using CrossCutting;
 using InterpreterLibrary.Interpreters;
 using InterpreterLibrary.Models;
 using InterpreterLibrary.Models.Transform;
-using NistUtilities.Utils;
 using OpenCvSharp;
 using Tesseract;
 

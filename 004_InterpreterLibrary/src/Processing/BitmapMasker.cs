@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.Linq;
 using System.Runtime.InteropServices;
 using InterpreterLibrary.Models;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace InterpreterLibrary.Processing
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using CrossCutting;
+using OpenCvSharp;
 using OpenCvSharp.Blob;
 
 namespace InterpreterLibrary.Processing
@@ -9,9 +10,9 @@ namespace InterpreterLibrary.Processing
     /// Blob with its outline stored closed: the first point is appended if the last differs. An
     /// empty outline throws.
     /// </summary>
-    internal class BlobEx : Blob
+    internal class BlobEx : CvBlob
     {
-        public BlobEx(Blob source, IEnumerable<Point> polygon)
+        public BlobEx(CvBlob source, IEnumerable<Point> polygon)
             : base(source)
         {
             List<Point> points = new List<Point>(polygon);

@@ -56,7 +56,7 @@ namespace InterpreterLibrary.Processing
             double[] densities = new double[height];
 
             // read all the pixels
-            using (MatOfByte bitmapIndexer = new MatOfByte(image))
+            using (Mat<byte> bitmapIndexer = new Mat<byte>(image))
             {
                 MatIndexer<byte> matrix = bitmapIndexer.GetIndexer();
 
@@ -90,7 +90,7 @@ namespace InterpreterLibrary.Processing
             double[] densities = new double[width];
 
             // read all the pixels
-            using (MatOfByte bitmapIndexer = new MatOfByte(image))
+            using (Mat<byte> bitmapIndexer = new Mat<byte>(image))
             {
                 MatIndexer<byte> matrix = bitmapIndexer.GetIndexer();
 

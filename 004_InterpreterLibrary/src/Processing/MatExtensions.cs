@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Tesseract;
+using Rect = OpenCvSharp.Rect;
 
 namespace InterpreterLibrary.Processing
 {
