@@ -19,8 +19,6 @@ namespace Tests
         public const int Width = 590, Height = 787;
         public static readonly Point Offset = new Point(20, 15);
 
-        // The type code is printed large, with 20 pixels of paper around it in its field.
-        private static readonly Size CodeSize = Cv2.GetTextSize("10", HersheyFonts.HersheyTriplex, 3, 6, out _);
 
         public static readonly TesseractEngine Ocr =
             new TesseractEngine("/usr/share/tesseract-ocr/5/tessdata", "eng", EngineMode.Default);
@@ -30,9 +28,113 @@ namespace Tests
             var template = new BallotTemplate { DPI = 100, TypeId = typeId, PhysicalWidthMm = 150, PhysicalHeightMm = 200 };
             template.Inside.AdjustmentFields = Marks(AdjustmentMarkType.T, (20, 20), (540, 20), (20, 717), (540, 717));
             template.Outside.AdjustmentFields = Marks(AdjustmentMarkType.RightTack, (20, 20), (540, 20), (20, 717));
-            template.Inside.TextFields.Add(Field<TextField>("TypeId", 200, 30, 240 + CodeSize.Width, 70 + CodeSize.Height));
+            template.Inside.TextFields.Add(NumberField("TypeId", typeId, 200, 30));
             template.Inside.TextFields[0].IsRecognitionField = true;
             return template;
+        }
+
+        /// <summary>
+        /// The template with every kind of field: a two-line header, strike-out and renumbering
+        /// grids and person-vote and list fields of three and two boxes, ballot id and number, an
+        /// unlisted affiliation, a write-in name, a blank field, and two stamp fields on the back.
+        /// </summary>
+        public static BallotTemplate FullTemplate()
+        {
+            var template = Template();
+            var inside = template.Inside;
+            inside.TextFields.Add(Field<TextField>("AffiliationName1", 60, 150, 530, 290));
+            inside.TextFields.Add(NumberField("BallotId", "2025", 300, 300));
+            inside.TextFields.Add(NumberField("BallotNo", "42", 300, 420));
+            inside.TextFields.Add(Field<TextField>("UnlistedAffiliation", 60, 460, 280, 520));
+            inside.TextFields[2].Pattern = @"^\d{4}$";
+            inside.TextFields[3].Pattern = @"^\d+$";
+            inside.StrikeoutFields = Grid(60);
+            inside.RenumberingFields = Grid(110);
+            for (var candidate = 1; candidate <= 3; candidate++)
+            {
+                inside.PersonVoteFields.Items.Add(Box<PersonVoteField>(candidate, 160));
+            }
+            for (var candidate = 1; candidate <= 2; candidate++)
+            {
+                inside.AffiliationSelectionFields.Items.Add(Box<AffiliationSelectorField>(candidate, 210));
+            }
+            var writeIn = new WriteInField { Id = "WriteIn1" };
+            writeIn.NameField.Contour = "60,560 330,560 330,620 60,620 60,560";
+            inside.WriteInFields.Items.Add(writeIn);
+            inside.BlankRegion.BlankFields.Add(Field<BlankField>("Blank1", 360, 560, 520, 620));
+            inside.BlankRegion.BlankFields[0].Rows = inside.BlankRegion.BlankFields[0].Columns = 1;
+            template.Outside.StampRegion.ThresholdPercent = 20;
+            template.Outside.StampRegion.BlankFields.Add(Field<BlankField>("Stamp1", 100, 200, 200, 300));
+            template.Outside.StampRegion.BlankFields.Add(Field<BlankField>("Stamp2", 300, 200, 400, 300));
+            template.Outside.StampRegion.BlankFields.ForEach(f => f.Rows = f.Columns = 2);
+            return template;
+        }
+
+        private static ChangeFields Grid(int left)
+        {
+            return new ChangeFields { XmlOrigin = $"{left},320", Width = 30, Height = 30, NumRows = 3, RowDistance = 40, NumCols = 1, MaxNumberOfEntries = 3 };
+        }
+
+        private static T Box<T>(int candidate, int left) where T : ChangeField, new()
+        {
+            var box = Field<T>($"{typeof(T).Name}{candidate}", left, 280 + 40 * candidate, left + 30, 310 + 40 * candidate);
+            box.CandidateNumber = candidate;
+            return box;
+        }
+
+        /// <summary>
+        /// A cross in a box field.
+        /// </summary>
+        public static void Cross(Mat canvas, BoundObject field, int thickness = 3)
+        {
+            var (left, top, right, bottom) = ((int)field.TopLeft.X + 4, (int)field.TopLeft.Y + 4, (int)field.BottomRight.X - 5, (int)field.BottomRight.Y - 5);
+            Cv2.Line(canvas, new Point(left, top), new Point(right, bottom), Scalar.Black, thickness);
+            Cv2.Line(canvas, new Point(right, top), new Point(left, bottom), Scalar.Black, thickness);
+        }
+
+        /// <summary>
+        /// The full template's pair as a voter leaves it: strike-out 2, renumbering 3, person vote 1
+        /// and list 2 crossed, the header, id, number and names printed or written, a scribble in
+        /// the blank field, and a stamp in the first stamp field.
+        /// </summary>
+        public static (Mat Front, Mat Back) FullPair(BallotTemplate template)
+        {
+            var inside = template.Inside;
+            var front = Front(template, "10");
+            void Print(string text, int x, int y) =>
+                Cv2.PutText(front, text, new Point(x, y), HersheyFonts.HersheyTriplex, 1.2, Scalar.Black, 2);
+            Print("VENSTRE", 80, 195);
+            Print("STORTINGSVALG", 80, 265);
+            PrintNumber(front, inside.TextFields[2], "2025");
+            PrintNumber(front, inside.TextFields[3], "42");
+            foreach (var (text, y) in new[] { ("TO", 505), ("HI", 605) })
+            {
+                Cv2.PutText(front, text, new Point(80, y), HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 3);
+            }
+            Cross(front, inside.StrikeoutFields.Items[1]);
+            Cross(front, inside.RenumberingFields.Items[2]);
+            Cross(front, inside.PersonVoteFields.Items[0]);
+            Cross(front, inside.AffiliationSelectionFields.Items[1]);
+            Cv2.Line(front, new Point(380, 580), new Point(500, 600), Scalar.Black, 3);
+            var back = Back(template);
+            Cv2.Circle(back, new Point(150, 250), 35, Scalar.Black, 8);
+            Cv2.PutText(back, "OK", new Point(125, 262), HersheyFonts.HersheySimplex, 1, Scalar.Black, 3);
+            return (Scan(front), Scan(back));
+        }
+
+        /// <summary>
+        /// Numbers are printed large, with 20 pixels of paper around them in their field: so
+        /// Tesseract reads a single word reliably.
+        /// </summary>
+        private static TextField NumberField(string id, string sample, int left, int top)
+        {
+            var size = Cv2.GetTextSize(sample, HersheyFonts.HersheyTriplex, 3, 6, out _);
+            return Field<TextField>(id, left, top, left + size.Width + 40, top + size.Height + 40);
+        }
+
+        private static void PrintNumber(Mat canvas, TextField field, string number)
+        {
+            Cv2.PutText(canvas, number, new Point((int)field.TopLeft.X + 20, (int)field.BottomRight.Y - 20), HersheyFonts.HersheyTriplex, 3, Scalar.Black, 6);
         }
 
         public static T Field<T>(string id, float left, float top, float right, float bottom) where T : BoundObject, new()
@@ -72,7 +174,7 @@ namespace Tests
         public static Mat Front(BallotTemplate template, string typeCode)
         {
             var canvas = Canvas(template.Inside.AdjustmentFields);
-            Cv2.PutText(canvas, typeCode, new Point(220, 50 + CodeSize.Height), HersheyFonts.HersheyTriplex, 3, Scalar.Black, 6);
+            PrintNumber(canvas, template.Inside.TextFields[0], typeCode);
             return canvas;
         }
 

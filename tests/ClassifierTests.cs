@@ -73,9 +73,7 @@ namespace Tests
         [Fact]
         public void NumberInterpreterReadsTheDigitAndOnlyTheGivenArea()
         {
-            var samples = Enumerable.Range(0, 10)
-                .Select(d => new MnistAdapter(ModelFiles.Text(d.ToString(), 40, 50, new Point(5, 40))).To28X28Floats()).ToArray();
-            var interpreter = new NumberInterpreter(ModelFiles.NearestSample(samples));
+            var interpreter = new NumberInterpreter(ModelFiles.Digits());
             var page = ModelFiles.Text("3   8", 140, 50, new Point(5, 40));
             var right = new Rect(70, 0, 70, 50);
 

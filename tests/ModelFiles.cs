@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using NistUtilities.OpenCvSharp;
 using OpenCvSharp;
 
 namespace Tests
@@ -29,6 +30,28 @@ namespace Tests
             const float scale = 255f * 255f;
             return Write(samples.Select(s => -s.Sum(v => v * v) / 2 / scale).ToArray(),
                 samples.Select(s => s.Select(v => v / scale).ToArray()).ToArray());
+        }
+
+        /// <summary>
+        /// A 29-character model whose weights for A to Z are those letters' own samples, drawn as
+        /// the tests draw handwriting; Æ, Ø and Å get empty samples.
+        /// </summary>
+        public static string Letters()
+        {
+            return NearestSample(Enumerable.Range(0, 29)
+                .Select(k => k < 26
+                    ? new EmnistAdapter(Text(((char)('A' + k)).ToString(), 60, 60, new Point(10, 45))).To28X28Floats()
+                    : new float[784])
+                .ToArray());
+        }
+
+        /// <summary>
+        /// A model of the ten digits, drawn as the tests draw them.
+        /// </summary>
+        public static string Digits()
+        {
+            return NearestSample(Enumerable.Range(0, 10)
+                .Select(d => new MnistAdapter(Text(d.ToString(), 40, 50, new Point(5, 40))).To28X28Floats()).ToArray());
         }
 
         /// <summary>
