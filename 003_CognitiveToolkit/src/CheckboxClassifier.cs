@@ -88,8 +88,8 @@ namespace CognitiveToolkit
         #endregion
 
         /// <summary>
-        /// Maps an output index to a state: 0 is NotChecked, 1 is Checked, and every other index, including
-        /// out-of-range ones, becomes Filled.
+        /// Maps an output index to a state: 0 is NotChecked, 1 is Checked, and every other index,
+        /// including out-of-range ones, becomes Filled.
         /// </summary>
         private static CheckboxState IntOutputToCheckboxState(int value)
         {
