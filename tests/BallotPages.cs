@@ -19,7 +19,6 @@ namespace Tests
         public const int Width = 590, Height = 787;
         public static readonly Point Offset = new Point(20, 15);
 
-
         public static readonly TesseractEngine Ocr =
             new TesseractEngine("/usr/share/tesseract-ocr/5/tessdata", "eng", EngineMode.Default);
 
