@@ -92,9 +92,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// The full template's pair as a voter leaves it: strike-out 2, renumbering 3, person vote 1
-        /// and list 2 crossed, the header, id, number and names printed or written, a scribble in
-        /// the blank field, and a stamp in the first stamp field.
+        /// The full template's pair as a voter leaves it: strike-out 2, person vote 1 and list 2
+        /// crossed, a 2 written in renumbering box 3, the header, id, number and names printed or
+        /// written, a scribble in the blank field, and a stamp in the first stamp field.
         /// </summary>
         public static (Mat Front, Mat Back) FullPair(BallotTemplate template)
         {
@@ -111,7 +111,8 @@ namespace Tests
                 Cv2.PutText(front, text, new Point(80, y), HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 3);
             }
             Cross(front, inside.StrikeoutFields.Items[1]);
-            Cross(front, inside.RenumberingFields.Items[2]);
+            var renumbering = inside.RenumberingFields.Items[2];
+            Cv2.PutText(front, "2", new Point((int)renumbering.TopLeft.X + 7, (int)renumbering.BottomRight.Y - 6), HersheyFonts.HersheySimplex, 0.8, Scalar.Black, 3);
             Cross(front, inside.PersonVoteFields.Items[0]);
             Cross(front, inside.AffiliationSelectionFields.Items[1]);
             Cv2.Line(front, new Point(380, 580), new Point(500, 600), Scalar.Black, 3);

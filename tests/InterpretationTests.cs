@@ -62,7 +62,7 @@ namespace Tests
             Assert.True(output.StampFillPercentages[0] > 20);
             Assert.True(output.StampFillPercentages[1] < 1);
             Assert.Equal(new[] { "2: '35'" }, output.Strikeouts.Select(c => c.ToString()));
-            Assert.Equal(new[] { "3: 'X'" }, output.Renumberings.Select(c => c.ToString()));
+            Assert.Equal(new[] { "3: '2'" }, output.Renumberings.Select(c => c.ToString()));
             Assert.Equal(new[] { "1: 'X'" }, output.PersonVotes.Select(c => c.ToString()));
             Assert.Equal(new[] { "2: 'X'" }, output.ListSelections.Select(c => c.ToString()));
             var writeIn = Assert.Single(output.WriteIns);
@@ -85,10 +85,18 @@ namespace Tests
             strict.Inside.TextFields.Find(f => f.Id == "BallotId").Pattern = "^1";
             strict.Outside.StampRegion.ThresholdPercent = 90;
 
-            // The renumbering's text is the box's state, not a number.
-            Assert.Equal(new[] { IssueType.InvalidRenumbering }, Issues(output, template));
-            Assert.Equal(new[] { IssueType.BallotNo, IssueType.BallotId, IssueType.MissingStamp, IssueType.InvalidRenumbering },
-                Issues(output, strict));
+            Assert.Empty(Issues(output, template));
+            Assert.Equal(new[] { IssueType.BallotNo, IssueType.BallotId, IssueType.MissingStamp }, Issues(output, strict));
+            var issues = new BallotOutputValidator(output, strict).ValidationResult.Issues;
+            Assert.Equal(("Seddelnummeret 42 har feil format", "Seddel-id 2025 har feil format"),
+                (issues[0].Description, issues[1].Description));
+
+            // A renumbering whose text is no number; the shared output gets its text back.
+            var renumbering = Assert.Single(output.Renumberings);
+            renumbering.Text = "X";
+            var withText = Issues(output, template);
+            renumbering.Text = "2";
+            Assert.Equal(new[] { IssueType.InvalidRenumbering }, withText);
         }
 
         [Fact]

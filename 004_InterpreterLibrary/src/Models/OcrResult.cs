@@ -8,5 +8,10 @@ namespace InterpreterLibrary.Models
         public string InterpretedText { get; set; }
 
         public float Confidence { get; set; }
+
+        public override string ToString()
+        {
+            return InterpretedText;
+        }
     }
 }

@@ -271,14 +271,17 @@ namespace InterpreterLibrary.Models
             foreach(var field in Template.Inside.RenumberingFields.Items)
             {
                 var fieldData = GetCheckboxState(field);
-                // Renumberings are filtered on fill alone, so an empty state can be stored if the
-                // fill is high enough.
+                // Renumberings are filtered on fill alone; the text stored is the number written
+                // in the box, whatever state the classifier gave.
                 if (fieldData.percentage <= _minFillPercentageForCheckboxes)
                 {
                     continue;
                 }
 
-                Output.AddRenumbering(new Renumbering(field.CandidateNumber, fieldData.state,
+                var rect = KeepRectInsideImage(
+                    TemplateFieldCoordinatesToOpenCvRect(field.TopLeft, field.BottomRight, _preprocessorResult.FrontTransform),
+                    _preprocessorResult.FrontImage);
+                Output.AddRenumbering(new Renumbering(field.CandidateNumber, ProcessHandwrittenNumber(_preprocessorResult.FrontImage, rect),
                                                       Convert.ToSingle(fieldData.percentage), field));
             }
         }
