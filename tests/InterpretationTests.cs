@@ -93,9 +93,10 @@ namespace Tests
 
             // A renumbering whose text is no number; the shared output gets its text back.
             var renumbering = Assert.Single(output.Renumberings);
+            var read = renumbering.Text;
             renumbering.Text = "X";
             var withText = Issues(output, template);
-            renumbering.Text = "2";
+            renumbering.Text = read;
             Assert.Equal(new[] { IssueType.InvalidRenumbering }, withText);
         }
 
