@@ -39,6 +39,29 @@ namespace Tests
         }
 
         [Fact]
+        public void MnistAdapterFitsAFlatDashAndInkMassedToOneSide()
+        {
+            // A dash 60 wide and 2 tall, whose short side scales to under a pixel.
+            var dash = new Mat(60, 80, MatType.CV_8UC1, Scalar.White);
+            Cv2.Rectangle(dash, new Rect(10, 30, 60, 2), Scalar.Black, -1);
+            // A thick stem under a one-pixel bar that alone reaches right: the ink's right end
+            // lies in its top row, and its mass lies far left.
+            var gamma = new Mat(60, 80, MatType.CV_8UC1, Scalar.White);
+            Cv2.Rectangle(gamma, new Rect(10, 10, 6, 40), Scalar.Black, -1);
+            Cv2.Line(gamma, new Point(10, 10), new Point(49, 10), Scalar.Black, 1);
+
+            Rect InkBounds(Mat sample)
+            {
+                var inverted = new Mat();
+                Cv2.BitwiseNot(sample, inverted);
+                return Cv2.BoundingRect(inverted);
+            }
+
+            Assert.Equal(new Rect(4, 14, 20, 1), InkBounds(new MnistAdapter(dash).To28X28()));
+            Assert.Equal(new Rect(8, 6, 20, 20), InkBounds(new MnistAdapter(gamma).To28X28()));
+        }
+
+        [Fact]
         public void FloatsAreColumnMajorWithInkHighAndPaperZero()
         {
             var adapter = new MnistAdapter(Glyph());

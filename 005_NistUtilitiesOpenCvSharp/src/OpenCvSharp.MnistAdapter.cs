@@ -18,9 +18,9 @@ namespace NistUtilities.OpenCvSharp
         {
             Mat regionOfInterest = FindRegionOfInterest();
             // The longer side is scaled to 20. For example, a 40×10 region gives a factor of 0.5
-            // and a size of 20×5.
+            // and a size of 20×5; a side never scales below one pixel.
             float factor = regionOfInterest.Width > regionOfInterest.Height ? 20.0f / regionOfInterest.Width : 20.0f / regionOfInterest.Height;
-            Size scaledSize = new Size((int)(regionOfInterest.Width * factor), (int)(regionOfInterest.Height * factor));
+            Size scaledSize = new Size(Math.Max(1, (int)(regionOfInterest.Width * factor)), Math.Max(1, (int)(regionOfInterest.Height * factor)));
             Mat scaledBitmap = new Mat();
             // Details: Taking the whole region of interest and fit it into a 20x20 pixel 
             // box whilst keeping the aspect ratio of the ROI
@@ -34,10 +34,10 @@ namespace NistUtilities.OpenCvSharp
             {
                 centerOfMass = new Point2f(scaledSize.Width / 2.0f, scaledSize.Height / 2.0f);
             }
-            // Moves the image so its centre of mass sits at 14. For example, a centre-of-mass x of
-            // 10 gives a left offset of 4.
-            int newLeft = (int)(14.0f - centerOfMass.X);
-            int newTop = (int)(14.0f - centerOfMass.Y);
+            // Moves the image so its centre of mass sits at 14, as far as the canvas allows. For
+            // example, a centre-of-mass x of 10 gives a left offset of 4.
+            int newLeft = Math.Max(0, Math.Min(28 - scaledBitmap.Width, (int)(14.0f - centerOfMass.X)));
+            int newTop = Math.Max(0, Math.Min(28 - scaledBitmap.Height, (int)(14.0f - centerOfMass.Y)));
             Rect fitBB = new Rect(newLeft, newTop, scaledBitmap.Width, scaledBitmap.Height);
             // The canvas copies the source type, so the white fill and the later 8-bit reads
             // assume a single-channel byte image.

@@ -77,11 +77,11 @@ namespace NistUtilities.OpenCvSharp
                     }
                 }
 
-                // The second pass scans backwards and stops at the top and left found in the first
-                // pass, so bottom and right never fall before them.
-                for (int y = height - 1; y > top; y--)
+                // The second pass scans backwards down to the top and left found in the first pass,
+                // so bottom and right never fall before them.
+                for (int y = height - 1; y >= top; y--)
                 {
-                    for (int x = width - 1; x > left; x--)
+                    for (int x = width - 1; x >= left; x--)
                     {
                         if (indexer[y, x] != 255)
                         {
@@ -99,9 +99,9 @@ namespace NistUtilities.OpenCvSharp
                 }
             }
 
-            // Right and bottom stay at 0 when no ink is found past top and left. This test then
-            // falls back to the full image.
-            if (bottom <= top || right < left)
+            // Right and bottom stay at 0 when no ink is found. This test then falls back to the
+            // full image.
+            if (bottom < top || right < left)
             {
                 return Bitmap;
             }
