@@ -67,7 +67,8 @@ namespace CognitiveToolkit.OpenCvSharp
         public (int Value, float Confidence)[] Interpret(Mat image, Rect area)
         {
             //Convert from OpenCvSharp to floats[]
-            var adapter = new MnistAdapter(image.SubMat(area.Top, area.Bottom, area.Left, area.Right));
+            using var region = image.SubMat(area.Top, area.Bottom, area.Left, area.Right);
+            var adapter = new MnistAdapter(region);
             // SubMat takes row range Top..Bottom and column range Left..Right, so the area must
             // lie inside the image.
             var data = adapter.To28X28Floats();
@@ -102,7 +103,8 @@ namespace CognitiveToolkit.OpenCvSharp
         public IEnumerable<(int Value, float Confidence)> InterpretAll(Mat image, Rect area)
         {
             //Convert from OpenCvSharp to floats[]
-            var adapter = new MnistAdapter(image.SubMat(area.Top, area.Bottom, area.Left, area.Right));
+            using var region = image.SubMat(area.Top, area.Bottom, area.Left, area.Right);
+            var adapter = new MnistAdapter(region);
             // The crop uses the same SubMat rows and columns as the array overload.
             var data = adapter.To28X28Floats();
 
