@@ -43,6 +43,17 @@ namespace Tests
             Assert.Equal(Color.Black.ToArgb(), masked.GetPixel(12, 17).ToArgb());
             Assert.Equal(Color.White.ToArgb(), masked.GetPixel(12, 6).ToArgb());
             Assert.Equal(Color.White.ToArgb(), masked.GetPixel(25, 25).ToArgb());
+
+            // An arch open at the bottom: its box centre (14, 14) lies in the opening, and the
+            // scan line through it crosses both arms.
+            var arch = new[] { new Point(10, 28), new Point(0, 28), new Point(0, 0), new Point(28, 0), new Point(28, 28), new Point(18, 28), new Point(18, 10), new Point(10, 10), new Point(10, 28) };
+
+            using var archMasked = new BitmapMasker(bitmap, Color.White).ApplyMultiPolygonMask(new[] { arch });
+
+            Assert.Equal(Color.Black.ToArgb(), archMasked.GetPixel(5, 20).ToArgb());
+            Assert.Equal(Color.Black.ToArgb(), archMasked.GetPixel(23, 20).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), archMasked.GetPixel(14, 20).ToArgb());
+            Assert.Equal(Color.White.ToArgb(), archMasked.GetPixel(14, 29).ToArgb());
         }
 
         [Fact]

@@ -129,6 +129,24 @@ namespace Tests
         }
 
         [Fact]
+        public void AnArchShapedWriteInIsReadAndAnEmptyHeaderFieldIsSkipped()
+        {
+            var template = Template();
+            // An arch open at the bottom with the name in its bar: its box centre lies in the opening.
+            var writeIn = new WriteInField { Id = "WriteIn1" };
+            writeIn.NameField.Contour = "90,400 60,400 60,300 330,300 330,400 300,400 300,345 90,345 90,400";
+            template.Inside.WriteInFields.Items.Add(writeIn);
+            template.Inside.TextFields.Add(Field<TextField>("AffiliationName1", 60, 600, 530, 680));
+            var front = Front(template, "10");
+            Cv2.PutText(front, "HI", new Point(80, 340), HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 3);
+
+            var output = Interpret(Preprocess(Scan(front), Scan(Back(template)), null, template));
+
+            Assert.Equal("HI", Assert.Single(output.WriteIns).Name);
+            Assert.Empty(output.BallotHeaders);
+        }
+
+        [Fact]
         public void UnidentifiedPairGivesOnlyItsTypeAndTheNotIdentifiedIssue()
         {
             var blank = Scan(new Mat(Height, Width, MatType.CV_8UC1, Scalar.White));

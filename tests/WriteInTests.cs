@@ -22,6 +22,18 @@ namespace Tests
         }
 
         [Fact]
+        public void TouchingLettersAtTheEndAreSplitAndBothRead()
+        {
+            var interpreter = new WriteInInterpreter(new SingleModelCharacterClassifier(ModelFiles.Letters()));
+            // The O is drawn 10 pixels into the T, so the two make one wide blob at the end.
+            var image = ModelFiles.Text("HENNE", 420, 60, new Point(10, 45));
+            Cv2.PutText(image, "T", new Point(179, 45), HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 3);
+            Cv2.PutText(image, "O", new Point(196, 45), HersheyFonts.HersheySimplex, 1.5, Scalar.Black, 3);
+
+            Assert.Equal("HENNETO", interpreter.InterpretFull(image, 100).RawText);
+        }
+
+        [Fact]
         public void BlankImageGivesNoText()
         {
             var result = new WriteInInterpreter(new SingleModelCharacterClassifier(ModelFiles.Letters())).InterpretFull(new Mat(60, 200, MatType.CV_8UC1, Scalar.White), 100);

@@ -67,8 +67,8 @@ namespace InterpreterLibrary.Interpreters
         {
             // The mask is stretched to the candidate's exact size, so the comparison judges shape
             // only, not size.
-            var resized = _mask.Resize(new Size(image.Width, image.Height), 0, 0, InterpolationFlags.Nearest);
-            var subtracted = new Mat();
+            using var resized = _mask.Resize(new Size(image.Width, image.Height), 0, 0, InterpolationFlags.Nearest);
+            using var subtracted = new Mat();
             Cv2.Absdiff(resized, image, subtracted);
             // The blob is inverted before it arrives here, so the absolute difference against the
             // mask is the measure used; at least 85 percent fill counts as a match.

@@ -232,7 +232,7 @@ namespace InterpreterLibrary.Interpreters
         {
             var rect = new Rect(searchAreaForAdjustmentMark.X, searchAreaForAdjustmentMark.Y,
                 searchAreaForAdjustmentMark.Width, searchAreaForAdjustmentMark.Height);
-            var adjustedSourcePix = sourceImage.SubMat(rect);
+            using var adjustedSourcePix = sourceImage.SubMat(rect);
 
             // A blob must be at least 80 percent of the field size, since dx and dy are 10 percent
             // on each side.
@@ -246,15 +246,21 @@ namespace InterpreterLibrary.Interpreters
 
             // Marks are dark on light paper; inverting makes them the foreground that blob
             // labelling finds.
-            var inverted = new Mat();
+            using var inverted = new Mat();
             Cv2.BitwiseNot(adjustedSourcePix, inverted);
             var blobs = new CvBlobs();
             CvBlobLib.Label(inverted, blobs);
             // Among matching blobs, the one whose diagonal is closest to the field's scaled
             // diagonal wins. Bounds are moved back to full-image coordinates, and Type stays
             // None.
-            return blobs.Values.Where(blob => blob.Rect.Width >= minWidth && blob.Rect.Height > minHeight
-                                                                          && checker.IsMatch(inverted.SubMat(blob.Rect))
+            bool IsMatch(CvBlob blob)
+            {
+                using var blobImage = inverted.SubMat(blob.Rect);
+                return checker.IsMatch(blobImage);
+            }
+
+            return blobs.Values.Where(blob => blob.Rect.Width >= minWidth && blob.Rect.Height >= minHeight
+                                                                          && IsMatch(blob)
                 )
                 .Select(
                     blob =>

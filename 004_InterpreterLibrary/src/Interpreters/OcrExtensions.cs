@@ -19,7 +19,8 @@ namespace InterpreterLibrary.Interpreters
 			// these settings.
 			lock (ocr)
 			{
-				using (var tmp = Pix.LoadFromMemory(source.SubMat(area).ToBytes()))
+				using (var region = source.SubMat(area))
+				using (var tmp = Pix.LoadFromMemory(region.ToBytes()))
 				{
 					// Disposing the setter restores the prior values, so the settings below last
 					// only for this read.
@@ -40,7 +41,8 @@ namespace InterpreterLibrary.Interpreters
 		{
 			lock (ocr)
 			{
-				using (var tmp = Pix.LoadFromMemory(source.SubMat(area).ToBytes()))
+				using (var region = source.SubMat(area))
+				using (var tmp = Pix.LoadFromMemory(region.ToBytes()))
 				{
 					using (var setter = new TransientTesseractVariableSetter(ocr))
 					{

@@ -74,7 +74,7 @@ namespace InterpreterLibrary.Interpreters
 				}
 			}
 			/// right
-			for (var rightEdgeScanIndex = rectangle.Right - 1; rightEdgeScanIndex >= rectangle.Right - 1 - 3; rightEdgeScanIndex--)
+			for (var rightEdgeScanIndex = rectangle.Right - 1; rightEdgeScanIndex >= rectangle.Right - 3; rightEdgeScanIndex--)
 			{
 				var columnBlackPixelCount = 0;
 				for (var y = topEdgeIndex; y < bottomEdgeIndex; y++)

@@ -270,15 +270,15 @@ namespace InterpreterLibrary.Interpreters
 						if (scores.Average() > current.Confidence)
 						{
 							blob = subBlobs.First();
-							// New labels are one above the highest label still on the stack, so
-							// the split pieces are not skipped by the addedIds check that the
-							// original label already occupies.
-							blob.Label = (blobs.Any() ? blobs.Max(b => b.Label) : 0) + 1;   // Become your own character
+							// New labels are one above the highest label added or still on the
+							// stack, so the split pieces are not skipped by the addedIds check.
+							blob.Label = addedIds.Concat(blobs.Select(b => b.Label)).Max() + 1;   // Become your own character
+							addedIds.Add(blob.Label);
 
 							// Await further splits after isolating the first half of the potential characters.
 							foreach (var sub in subBlobs.Skip(1).Reverse())
 							{
-								sub.Label = (blobs.Any() ? blobs.Max(b => b.Label) : 0) + 1;
+								sub.Label = addedIds.Concat(blobs.Select(b => b.Label)).Max() + 1;
 								// Pieces pushed back from a split are kept out of the neighbour
 								// merge below, so they are not re-joined to the first piece.
 								notANeighbour.Add(sub.Label);
@@ -444,7 +444,7 @@ namespace InterpreterLibrary.Interpreters
 				blob.Rect.Bottom);
 
 			// find the blank vetical space closest to the middle.
-			var blobMat = _mat.SubMat(middleSegment);
+			using var blobMat = _mat.SubMat(middleSegment);
 			var pie = HandwritingSegregator.FindVerticalDensities(blobMat);
 			var densities = pie.Select((d, i) => new { Density = (int)Math.Round(d, 0), X = xStart + i }).ToArray();
 
@@ -454,14 +454,14 @@ namespace InterpreterLibrary.Interpreters
 			var toSplit = densities.Where(e => e.Density == min).MinBy(e => Math.Abs(middle - e.X)).FirstOrDefault();
 
 			var masker = new MatMasker(_mat);
-			var otherlock = masker.MaskBlobInPlace(blob);
+			using var otherlock = masker.MaskBlobInPlace(blob);
 
-			var white = new Mat();
+			using var white = new Mat();
 			Cv2.BitwiseNot(otherlock, white);
 			// Everything right of the split column is blacked out, leaving only the left part to
 			// label.
 			Cv2.Rectangle(white, new Point(toSplit.X + 1, 0), new Point(white.Width, white.Height), Scalar.Black, -1);
-			var black = new Mat();
+			using var black = new Mat();
 			Cv2.BitwiseNot(otherlock, black);
 			// The left side up to and including the split column is blacked out, so the two halves
 			// share no column.

@@ -314,6 +314,7 @@ namespace InterpreterLibrary.Models
                     Field = wf,
                     IsContourVisible = Template.Inside.WriteInFields.IsContourVisible,
                     SourceImage = _preprocessorResult.FrontImage,
+                    Transform = _preprocessorResult.FrontTransform,
                     Side = TemplateSide.Inside
                 })
                 .Union(Template.Outside.WriteInFields.Items
@@ -323,6 +324,7 @@ namespace InterpreterLibrary.Models
                         Field = wf,
                         IsContourVisible = Template.Outside.WriteInFields.IsContourVisible,
                         SourceImage = _preprocessorResult.BackImage,
+                        Transform = _preprocessorResult.BackTransform,
                         Side = TemplateSide.Outside
                     })
                 ).ToList();
@@ -338,8 +340,8 @@ namespace InterpreterLibrary.Models
                 // A visible contour is masked exactly; otherwise the convex hull of its points is
                 // used as the mask.
                 Mat maskedImage = item.IsContourVisible
-                    ? GetMaskedWriteInImage(item.Field, item.SourceImage)
-                    : GetConvexHullWriteInImage(item.Field, item.SourceImage);
+                    ? GetMaskedWriteInImage(item.Field, item.SourceImage, item.Transform)
+                    : GetConvexHullWriteInImage(item.Field, item.SourceImage, item.Transform);
 
                 if (DebugMode)
                 {
@@ -387,13 +389,13 @@ namespace InterpreterLibrary.Models
             }
         }
 
-        private Mat GetMaskedWriteInImage(WriteInField field, Mat src)
+        private Mat GetMaskedWriteInImage(WriteInField field, Mat src, IPointTransformer transform)
         {
             //Get contour
             var points = field.NameField.Contour
                 .Split(' ')
                 .Select(part => new { part, coords = part.Split(',') })
-                .Select(a => _preprocessorResult.FrontTransform
+                .Select(a => transform
                 .TransformPoint((CrossCutting.PointF)new System.Drawing.PointF(int.Parse(a.coords.First()), int.Parse(a.coords.Last()))))
                 .Select(p => new Point((int)p.X, (int)p.Y))
                 .ToArray();
@@ -406,8 +408,6 @@ namespace InterpreterLibrary.Models
 
             //Create mat with rect
             var areaRect = Rect.FromLTRB(minx, miny, maxx, maxy);
-            // Both write-in maskers map points with the front transform, even for back-side fields
-            // whose source image is the back image.
             Utils.FuzzyTrim(src, areaRect);
             var masker = new MatMasker(src, areaRect, Scalar.White);
 
@@ -427,7 +427,7 @@ namespace InterpreterLibrary.Models
             return result;
         }
 
-        private Mat GetConvexHullWriteInImage(WriteInField field, Mat src)
+        private Mat GetConvexHullWriteInImage(WriteInField field, Mat src, IPointTransformer transform)
         {
             //Get contour
             var points = Cv2.ConvexHull(
@@ -437,7 +437,7 @@ namespace InterpreterLibrary.Models
                 .Select(a => new
                 {
                     a,
-                    p = _preprocessorResult.FrontTransform
+                    p = transform
                     .TransformPoint((CrossCutting.PointF)new System.Drawing.PointF(int.Parse(a.coords.First()), int.Parse(a.coords.Last())))
                 })
                 .Select(a => new Point((int)a.p.X, (int)a.p.Y))
@@ -571,8 +571,8 @@ namespace InterpreterLibrary.Models
             foreach (var tf in Template.Inside.TextFields.Where(tf => tf.Id.StartsWith("AffiliationName", StringComparison.CurrentCultureIgnoreCase)))
             {
                 var rect = TemplateFieldCoordinatesToOpenCvRect(tf.TopLeft, tf.BottomRight, _preprocessorResult.FrontTransform);
-                var submat = _preprocessorResult.FrontImage.SubMat(rect);
-                var inverted = new Mat();
+                using var submat = _preprocessorResult.FrontImage.SubMat(rect);
+                using var inverted = new Mat();
                 Cv2.BitwiseNot(submat, inverted);
                 var blobs = new CvBlobs();
                 _ = CvBlobLib.Label(inverted, blobs);
@@ -580,6 +580,11 @@ namespace InterpreterLibrary.Models
                 // with a single blob are taken as noise.
                 var blobgroups = blobs.Values.GroupWithTolerance(50d, blob => blob.Rect.TopLeft.Y)
                     .Where(p => p.Count() > 1);
+                // A field with no such line, such as an empty one, has no header to read.
+                if (!blobgroups.Any())
+                {
+                    continue;
+                }
                 // The top line is read as the affiliation name and the bottom line as the contest
                 // name; with one line both read the same text.
                 var affiliationNameBlob = blobgroups.FirstOrDefault()?.SelectMany(p => p.Contour.ConvertToPolygon());
@@ -615,8 +620,8 @@ namespace InterpreterLibrary.Models
             var padded = new Mat(new Size(roi.Width + (2 * minPad), roi.Height + (2 * minPad)),
                 mainImage.Type(),
                 Scalar.White);
-            var blobImage = mainImage.SubMat(roi.Top, roi.Top + roi.Height, roi.Left, roi.Left + roi.Width);
-            var paddedRow = padded.SubMat(minPad, minPad + blobImage.Height,
+            using var blobImage = mainImage.SubMat(roi.Top, roi.Top + roi.Height, roi.Left, roi.Left + roi.Width);
+            using var paddedRow = padded.SubMat(minPad, minPad + blobImage.Height,
                                         minPad, minPad + blobImage.Width);
             blobImage.CopyTo(paddedRow);
             return padded;

@@ -32,6 +32,7 @@ namespace InterpreterLibrary.Processing
         private readonly BallotTemplate[] _templateCandidates;
         private readonly BallotPreprocessorOptions _ballotPreprocessorOptions;
         private readonly (Mat, Mat) _rawImages;
+        private (Mat, Mat) _deskewedImages;
 
         public BallotPreprocessor(byte[] firstImageBytes, byte[] secondImageBytes,
             TesseractEngine ocrEngine, BallotPreprocessorOptions ballotPreprocessorOptions,
@@ -49,7 +50,7 @@ namespace InterpreterLibrary.Processing
             TryMatchTemplate();
             // The check is deferred until HasDirtLines is read. It uses the raw front image,
             // before deskewing or cropping.
-            Output.SetDirtLineChecker(() => HasBallotDirtLines(_rawImages.Item1));
+            Output.SetDirtLineChecker(() => HasBallotDirtLines(Output.IsReverseOrder ? _rawImages.Item2 : _rawImages.Item1));
         }
 
         /// <summary>
@@ -59,9 +60,9 @@ namespace InterpreterLibrary.Processing
         /// </summary>
         private static bool HasBallotDirtLines(Mat frontImage)
         {
-            var resizedImage = frontImage.Resize(new Size(frontImage.Width / 2, frontImage.Height / 2),
+            using var resizedImage = frontImage.Resize(new Size(frontImage.Width / 2, frontImage.Height / 2),
                 interpolation: InterpolationFlags.Linear);
-            var edgeDetectedImage = new Mat();
+            using var edgeDetectedImage = new Mat();
             Cv2.Canny(resizedImage, edgeDetectedImage, 0, 100);
             // Uses a 1 px and 1° accumulator, at least 200 votes, a minimum length of 275 px and a
             // maximum gap of 25 px, all at the halved scale.
@@ -79,7 +80,7 @@ namespace InterpreterLibrary.Processing
         
         private void TryMatchTemplate()
         {
-            var (firstImage, secondImage) = GetDeskewedImages(_rawImages.Item1, _rawImages.Item2);
+            var (firstImage, secondImage) = _deskewedImages = GetDeskewedImages(_rawImages.Item1, _rawImages.Item2);
 
             IEnumerable<BallotTemplate> templateCandidates;
             // For portrait images, templates with a known width are tried from the lowest
@@ -394,9 +395,17 @@ namespace InterpreterLibrary.Processing
             return OcrExtensions.ProcessNumericText(_ocrEngine, frontImage, rect);
         }
 
+        /// <summary>
+        /// Without deskewing, the deskewed pair is the raw pair itself; disposing a Mat twice does
+        /// nothing.
+        /// </summary>
         public void Dispose()
         {
             Output?.Dispose();
+            _deskewedImages.Item1?.Dispose();
+            _deskewedImages.Item2?.Dispose();
+            _rawImages.Item1?.Dispose();
+            _rawImages.Item2?.Dispose();
         }
     }
 }

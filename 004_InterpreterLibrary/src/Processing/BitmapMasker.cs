@@ -12,9 +12,9 @@ namespace InterpreterLibrary.Processing
     /// <summary>
     /// Keeps only the pixels inside given polygons and fills everything else with the background
     /// colour. All work is done on a 32-bit ARGB copy, so the caller's bitmap is never locked or
-    /// changed.
+    /// changed. Disposing the masker releases the copy.
     /// </summary>
-    public class BitmapMasker
+    public class BitmapMasker : IDisposable
     {
         private readonly Bitmap _bitmap;
         private readonly Color _backgroundColor;
@@ -65,7 +65,7 @@ namespace InterpreterLibrary.Processing
             // draw red outlines of the polygons (in polygons) and collect a point on their interior (in bgMarkers)
             using (Graphics graphics = Graphics.FromImage(maskBitmap))
             {
-                Pen pen = new Pen(internalColor, 2.0f);
+                using Pen pen = new Pen(internalColor, 2.0f);
 
                 foreach (Point[] points in polygonsToApply)
                 {
@@ -102,8 +102,8 @@ namespace InterpreterLibrary.Processing
             int[] maskBits = new int[maskBitmapData.Stride / 4 * maskBitmapData.Height];
             Marshal.Copy(maskBitmapData.Scan0, maskBits, 0, maskBits.Length);
 
-            // lock the output bitmap's data for writing
-            BitmapData outputBitmapData = filteredImage.LockBits(rectanglePart, ImageLockMode.WriteOnly, filteredImage.PixelFormat);
+            // lock the output bitmap's data for reading and writing
+            BitmapData outputBitmapData = filteredImage.LockBits(rectanglePart, ImageLockMode.ReadWrite, filteredImage.PixelFormat);
             int[] rawOutputBits = new int[outputBitmapData.Stride / 4 * outputBitmapData.Height];
             // Reads back the background fill, so pixels not copied below keep it.
             Marshal.Copy(outputBitmapData.Scan0, rawOutputBits, 0, rawOutputBits.Length);
@@ -257,7 +257,7 @@ namespace InterpreterLibrary.Processing
         /// <summary>
         /// Expects a closed outline whose last point repeats the first, so fewer than 4 points
         /// means fewer than three corners and gives null. Also returns null when the fallback finds
-        /// fewer than two crossings.
+        /// no midpoint between two neighbouring crossings inside the polygon.
         /// </summary>
         private static Point? FindSomeInteriorPoint(IReadOnlyList<Point> polygonPoints)
         {
@@ -310,12 +310,6 @@ namespace InterpreterLibrary.Processing
                     if (intersectionPoint != null)
                     {
                         intersectionPointsList.Add(intersectionPoint.Value);
-                        if (intersectionPointsList.Count == 2)
-                        {
-                            // Uses the first two crossings in edge order. For example, crossings
-                            // at X 3.0 and 9.0 give X 6.
-                            break;
-                        }
                     }
                 }
                 catch (Exception)
@@ -324,14 +318,26 @@ namespace InterpreterLibrary.Processing
                 }
             }
 
-            if (intersectionPointsList.Count < 2)
+            // now you can get the X-coordinate of center point as an average of two neighbouring intersection
+            // points X-coords, the first pair along the line whose average lies inside. For example, crossings
+            // at X 3.0 and 9.0 give X 6. Also, bear in mind that needed Y-coordinate already exists - we used
+            // it in the beginning
+            float[] crossings = intersectionPointsList.Select(p => p.X).Distinct().OrderBy(x => x).ToArray();
+            for (int i = 0; i < crossings.Length - 1; i++)
             {
-                return null;
+                Point midpoint = new Point((int)((crossings[i] + crossings[i + 1]) / 2), (int)pointFromWhereLineStarts.Y);
+                if (IsInPolygon(polygonPoints.ToArray(), midpoint))
+                {
+                    return midpoint;
+                }
             }
 
-            // now you can get the X-coordinate of center point as an average of two intersection points X-coords
-            // also, bear in mind that needed Y-coordinate already exists - we used it in the beginning
-            return new Point((int)intersectionPointsList.Average(p => p.X), (int)pointFromWhereLineStarts.Y);
+            return null;
+        }
+
+        public void Dispose()
+        {
+            _bitmap.Dispose();
         }
     }
 }

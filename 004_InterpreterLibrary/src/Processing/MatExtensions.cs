@@ -24,7 +24,8 @@ namespace InterpreterLibrary.Processing
 
         public static Mat Rotate(this Mat image, int numberOfQuarterTurns)
         {
-            switch (numberOfQuarterTurns % 4)
+            // Negative counts turn counter-clockwise, so -1 equals 3.
+            switch ((numberOfQuarterTurns % 4 + 4) % 4)
             {
                 // With no turns, the input instance itself is returned and not a copy. Disposing
                 // the result therefore disposes the caller's image.
@@ -35,7 +36,8 @@ namespace InterpreterLibrary.Processing
                     return RotateClockwise(image);
 
                 case 2:
-                    return RotateClockwise(RotateClockwise(image));
+                    using (var quarterTurned = RotateClockwise(image))
+                        return RotateClockwise(quarterTurned);
 
                 // A remainder of 3 clockwise quarter turns equals one counter-clockwise turn.
                 default:
@@ -102,7 +104,8 @@ namespace InterpreterLibrary.Processing
         private static double GetPercentageOfNonWhitePixelsInImage(this Mat img, Rect rectangle)
         {
             var totalPixels = rectangle.Width * rectangle.Height;
-            var nonZeroCount = Cv2.CountNonZero(img.SubMat(rectangle));
+            using var region = img.SubMat(rectangle);
+            var nonZeroCount = Cv2.CountNonZero(region);
             return 100.0 * (1.0 - nonZeroCount / (double)totalPixels);
         }
 
@@ -112,7 +115,8 @@ namespace InterpreterLibrary.Processing
         public static double GetNumberOfNonWhitePixelsInImage(this Mat img, Rect rectangle)
         {
             var totalPixels = rectangle.Width * rectangle.Height;
-            var nonZeroCount = Cv2.CountNonZero(img.SubMat(rectangle));
+            using var region = img.SubMat(rectangle);
+            var nonZeroCount = Cv2.CountNonZero(region);
             return totalPixels - nonZeroCount;
         }
 

@@ -38,7 +38,7 @@ namespace InterpreterLibrary.Processing
         /// </summary>
         public Mat MaskBlobInPlace(CvBlob blob)
         {
-            var polygonMask = new Mat(_mat.Size(), _mat.Type(), Scalar.Black);
+            using var polygonMask = new Mat(_mat.Size(), _mat.Type(), Scalar.Black);
             Cv2.FillPoly(polygonMask, new[]{blob.Contour.ConvertToPolygon()}, Scalar.White);
             // make everything except the masking polygon white, but  use the original constituents of the polygon
             using var maskedAndWhited = new Mat();
@@ -108,10 +108,9 @@ namespace InterpreterLibrary.Processing
             if (inPolygon > 0.0)
                 return point;
 
-            // The mid point is not in the polygon, probably the blob is very large.
-            // Fortunately, we only have convex polygons here.
+            // The mid point is not in the polygon, probably the blob is very large or concave.
             // Draw a horizontal line in (probably most probable the one with) the mid vertical point
-            // and take the horizontal mid of the two intersections.
+            // and take the horizontal mid of two neighbouring intersections.
             var p1 = new PointF(minX - 1, (minY + maxY) / 2f);
             var p2 = new PointF(maxX + 1, p1.Y);
             var horizontalMidLine = Line.FromPoints(p1, p2);
@@ -130,14 +129,18 @@ namespace InterpreterLibrary.Processing
                     continue;
 
                 intersections.Add(intersection.Value);
-                if (intersections.Count != 2)
-                    continue;
+            }
 
-                // The midpoint of the first two crossings is used. For example, crossings at x=10
-                // and x=50 give x=30. If it is still not inside, null is returned.
-                point = new Point(intersections.Average(p => p.X), p1.Y);
+            // The first midpoint of two neighbouring crossings along the line that lies inside is
+            // used. For example, crossings at x=10 and x=50 give x=30. If none is inside, null is
+            // returned.
+            var crossings = intersections.Select(p => p.X).Distinct().OrderBy(x => x).ToArray();
+            for (var i = 0; i < crossings.Length - 1; i++)
+            {
+                point = new Point((crossings[i] + crossings[i + 1]) / 2, p1.Y);
                 inPolygon = Cv2.PointPolygonTest(polygonPoints, point, false);
-                return (inPolygon > 0.0) ? point : (Point?)null;
+                if (inPolygon > 0.0)
+                    return point;
             }
 
             return null;

@@ -48,7 +48,7 @@ namespace InterpreterLibrary.Models.Transform
             var srcPoints = pointPairs.Select(pair => new Point2d(pair.Item2.X, pair.Item2.Y));
             // The plain least-squares method is used, with no outlier rejection, so the threshold
             // of 3 has no effect and every pair counts.
-            var mat = Cv2.FindHomography(srcPoints, destPoints, HomographyMethods.None, 3);
+            using var mat = Cv2.FindHomography(srcPoints, destPoints, HomographyMethods.None, 3);
             var destImageSimulatedTemplateResolutin = new Mat();
 
             // Areas outside the warped scan are filled white, like blank paper, rather than black.

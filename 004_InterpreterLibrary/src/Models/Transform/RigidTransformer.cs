@@ -25,9 +25,9 @@ namespace InterpreterLibrary.Models.Transform
             // Scanned points are the source and template points the destination, so the matrix
             // maps scan to template; passing true allows a full affine fit, not only rotation and
             // uniform scale.
-            var warpMat = Cv2.EstimateAffine2D(dst, src);
-            var imageMat = Mat.FromImageData(image.SaveToMemory(ImageFormat.Bmp));
-            var transformedMat = new Mat();
+            using var warpMat = Cv2.EstimateAffine2D(dst, src);
+            using var imageMat = Mat.FromImageData(image.SaveToMemory(ImageFormat.Bmp));
+            using var transformedMat = new Mat();
             // Nearest-neighbour keeps a binary page binary, and the border fills with white so
             // uncovered areas read as blank paper.
             Cv2.WarpAffine(imageMat, transformedMat, warpMat, outputSize, InterpolationFlags.Nearest,
@@ -46,7 +46,7 @@ namespace InterpreterLibrary.Models.Transform
             var outputSize = new Size(image.Width * largestRightScalingFactor, image.Height * largestDownScalingFactor);
             var src = InputArray.Create(pointPairs.Select(pair => new Point2d(pair.Item1.X, pair.Item1.Y)));
             var dst = InputArray.Create(pointPairs.Select(pair => new Point2d(pair.Item2.X, pair.Item2.Y)));
-            var warpMat = Cv2.EstimateAffine2D(dst, src);
+            using var warpMat = Cv2.EstimateAffine2D(dst, src);
             var transformedMat = new Mat();
             Cv2.WarpAffine(image, transformedMat, warpMat, outputSize, InterpolationFlags.Nearest,
                 borderValue: Scalar.White);
