@@ -579,7 +579,7 @@ namespace InterpreterLibrary.Models
                 // Blobs whose tops lie within 50 pixels of each other form one text line; lines
                 // with a single blob are taken as noise.
                 var blobgroups = blobs.Values.GroupWithTolerance(50d, blob => blob.Rect.TopLeft.Y)
-                    .Where(p => p.Count() > 1);
+                    .Where(p => p.Count() > 1).ToList();
                 // A field with no such line, such as an empty one, has no header to read.
                 if (!blobgroups.Any())
                 {
